@@ -682,10 +682,13 @@ public class ActionController : MonoBehaviour
         VideoObject data = JsonUtility.FromJson<VideosObject>("{\"videos\":" + www.downloadHandler.text + "}").videos[0];
         // A null biography becomes empty, so the Length check below can run.
         data.biography = data.biography ?? "";
-        // Both credit objects are switched back on each time, because a previous video with no
-        // credits may have hidden them.
+        // The credit and biography objects are switched back on each time, because a previous
+        // video without them may have hidden them.
         detailsTabContainer.transform.Find("Right/Credits").gameObject.SetActive(true);
         detailsTabContainer.transform.Find("Right/Credits Title").gameObject.SetActive(true);
+        detailsTabContainer.transform.Find("Right/Biography Divider").gameObject.SetActive(true);
+        detailsTabContainer.transform.Find("Right/Biography Title").gameObject.SetActive(true);
+        detailsTabContainer.transform.Find("Right/Biography").gameObject.SetActive(true);
 
         detailsTabContainer.transform.Find("Right/Title").GetComponent<Text>().text = data.title;
         detailsTabContainer.transform.Find("Right/Description").GetComponent<Text>().text = data.description;
@@ -1001,7 +1004,7 @@ public class ActionController : MonoBehaviour
 
             // This fetches list type 3, whose IDs decide which cached files may stay. It also
             // replaces lastData.
-            UnityWebRequest www = new UnityWebRequest("https://videoportal.example/api/video_list?token=" + ApiKey.GetApiKey() + "&type=3", "GET");
+            UnityWebRequest www = new UnityWebRequest(urlApi + "video_list?token=" + ApiKey.GetApiKey() + "&type=3", "GET");
             www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "application/json");
             www.SetRequestHeader("Accept", "application/json");

@@ -60,7 +60,7 @@ public class DownloadManager : MonoBehaviour
 
         // The hq flag is sent only when hq is non-empty, matching the file name suffix used for
         // the local copy.
-        UnityWebRequest www = UnityWebRequest.Get("https://zaltabex.app/api/get_video_size?video=" + id + (hq == "" ? "" : "&hq=true"));
+        UnityWebRequest www = UnityWebRequest.Get(ActionController.urlApi + "get_video_size?video=" + id + (hq == "" ? "" : "&hq=true"));
 
         www.SendWebRequest();
 

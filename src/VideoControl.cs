@@ -112,7 +112,7 @@ public class VideoControl : MonoBehaviour
             deleteButton.gameObject.SetActive(false);
             downloadButton.gameObject.SetActive(true);
             downloadButton.gameObject.GetComponent<Button>().onClick.RemoveAllListeners();
-            downloadButton.gameObject.GetComponent<Button>().onClick.AddListener(() => DownloadFile(id, url));
+            downloadButton.gameObject.GetComponent<Button>().onClick.AddListener(() => DownloadFile(videoID, (hqQuality ? _url_hq : _url), hqQuality ? "_hq" : ""));
         }
         else if (videoStatus == "downloaded")
         {
@@ -121,7 +121,7 @@ public class VideoControl : MonoBehaviour
             downloadButton.gameObject.SetActive(false);
             deleteButton.gameObject.SetActive(true);
             deleteButton.gameObject.GetComponent<Button>().onClick.RemoveAllListeners();
-            deleteButton.gameObject.GetComponent<Button>().onClick.AddListener(() => DeleteFile(id, url));
+            deleteButton.gameObject.GetComponent<Button>().onClick.AddListener(() => DeleteFile(videoID, (hqQuality ? _url_hq : _url), hqQuality ? "_hq" : ""));
         }
         _video_format = video_format;
         _video_format_hq = video_format_hq;
@@ -129,8 +129,9 @@ public class VideoControl : MonoBehaviour
         // Appending "&hq=true" assumes url already carries a query string.
         _url_hq = url + "&hq=true";
         transform.Find("Sphere").GetComponent<VideoPlayer>().Pause();
-        // "0" selects SIDE, "1" UNDER and "2" VR. Any other value keeps the previous material.
-        switch (_video_format)
+        // "0" selects SIDE, "1" UNDER and "2" VR, from the HQ format when HQ is on. Any other value
+        // keeps the previous material.
+        switch (hqQuality ? _video_format_hq : _video_format)
         {
             case "0":
                 transform.Find("Sphere").GetComponent<Renderer>().material = SIDE;
@@ -143,7 +144,7 @@ public class VideoControl : MonoBehaviour
                 break;
         }
         string localPath = internalStorage.GetInternalPath() + "/" + videoID + (hqQuality ? "_hq" : "") + ".mp4";
-        transform.Find("Sphere").GetComponent<VideoPlayer>().url = videoStatus == "streamed" ? _url : localPath; 
+        transform.Find("Sphere").GetComponent<VideoPlayer>().url = videoStatus == "streamed" ? (hqQuality ? _url_hq : _url) : localPath;
         transform.Find("Sphere").GetComponent<VideoPlayer>().Prepare();
         WaitForSeconds waitTime = new WaitForSeconds(0.5f);
         // Polls every 0.5 s and ends only once isPrepared is true. Loading stays visible until
