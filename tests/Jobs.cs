@@ -182,7 +182,7 @@ public class Jobs
         Assert.Contains(Pause + "Slider [slider 0.0/4.0]", shown);
         Assert.Matches("Sphere \\[video SIDE http\\S*/api/get_video_url\\?token=\\w+&video=1 0.0/4.0\\]", shown);
 
-        h.player.videoControl.slider.value = 2;
+        h.player.videoControl.slider.value = 3;
         EngineHost.RunFor(0.2);
         Assert.Contains("&video=1 0.0/4.0]", Player.Show());
         Assert.Equal("", h.player.Run("slide " + Pause + "Slider 2"));
