@@ -28,7 +28,6 @@ namespace UnityEngine
         internal static bool sceneLoaded;
         public static readonly FrameContext Context = new FrameContext();
         public static double time => clock.Elapsed.TotalSeconds;
-        public static float deltaTime { get; private set; }
         public static bool quitRequested { get; internal set; }
 
         /// <summary>Forgets the scene and all state, for a new start of the program in the same process.</summary>
@@ -49,7 +48,7 @@ namespace UnityEngine
         {
             SynchronizationContext.SetSynchronizationContext(Context);
             double now = time;
-            deltaTime = lastFrame == 0 ? 0 : (float)(now - lastFrame);
+            float deltaTime = lastFrame == 0 ? 0 : (float)(now - lastFrame);
             lastFrame = now;
             if (!sceneLoaded)
             {
@@ -278,9 +277,6 @@ namespace UnityEngine
             newParent?.children.Add(this);
         }
 
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
         /// <summary>Finds a descendant by a path of names such as "ViewPort/Content", inactive ones too.</summary>
         public Transform Find(string path)
         {
@@ -345,7 +341,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Color
@@ -354,7 +349,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1) { this.r = Mathf.Clamp01(r); this.g = Mathf.Clamp01(g); this.b = Mathf.Clamp01(b); this.a = Mathf.Clamp01(a); }
         public static Color white => new Color(1, 1, 1);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public override string ToString() => $"RGBA({r:0.##}, {g:0.##}, {b:0.##}, {a:0.##})";
     }
 
     public struct Rect

@@ -64,7 +64,6 @@ namespace UnityEngine.UI
 
     public class Slider : Behaviour
     {
-        public float minValue = 0;
         float max = 1, current;
 
         public float maxValue
@@ -76,7 +75,7 @@ namespace UnityEngine.UI
         public float value
         {
             get => current;
-            set => current = Math.Clamp(value, minValue, Math.Max(minValue, max));
+            set => current = Math.Clamp(value, 0, Math.Max(0, max));
         }
     }
 
