@@ -196,7 +196,7 @@ public class ActionController : MonoBehaviour
         //Start requesting to server
         if (Application.internetReachability != NetworkReachability.NotReachable)
         {
-            UnityWebRequest www = new UnityWebRequest(urlApi + "get_collections?token=" + ApiKey.GetApiKey(), "GET");
+            using UnityWebRequest www = new UnityWebRequest(urlApi + "get_collections?token=" + ApiKey.GetApiKey(), "GET");
             www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "application/json");
             www.SetRequestHeader("Accept", "application/json");
@@ -208,7 +208,7 @@ public class ActionController : MonoBehaviour
 				// server is wrapped as the "collections" field of an object before parsing.
 				var colectionList = JsonUtility.FromJson<CollectionsObject>("{\"collections\":" + www.downloadHandler.text + "}");
 
-				GameObject tabContainer = new GameObject();
+				GameObject tabContainer = null;
 				int countContainer = 0;
 				int countTab = 0;
 
@@ -466,9 +466,9 @@ public class ActionController : MonoBehaviour
             var images = child.GetComponentsInChildren<Image>(true);
             foreach (var image in images)
             {
-                // Only images marked ReplacableImage have their textures destroyed; other images
-                // keep their sprites.
-                if (image.sprite.texture && image.gameObject.GetComponent<ReplacableImage>())
+                // Only images marked ReplacableImage have their textures destroyed, the shared
+                // noImage one aside; other images keep their sprites.
+                if (image.sprite.texture && image.sprite != noImage && image.gameObject.GetComponent<ReplacableImage>())
                 {
                     Destroy(image.sprite.texture);
                 }
@@ -481,7 +481,7 @@ public class ActionController : MonoBehaviour
             var images = child.GetComponentsInChildren<Image>(true);
             foreach (var image in images)
             {
-                if (image.sprite.texture && image.gameObject.GetComponent<ReplacableImage>())
+                if (image.sprite.texture && image.sprite != noImage && image.gameObject.GetComponent<ReplacableImage>())
                 {
                     Destroy(image.sprite.texture);
                 }
@@ -519,7 +519,7 @@ public class ActionController : MonoBehaviour
                 // can read it; lastData is also what next/previous navigation searches later.
                 lastData = JsonUtility.FromJson<VideosObject>("{\"videos\":" + www.downloadHandler.text + "}");
                 int countTab = 0;
-                var tabContainer = new GameObject();
+                GameObject tabContainer = null;
                 VideoObject featuredVideo = null;
                 var videoArray = new List<VideoObject>();
                 foreach (VideoObject video in lastData.videos)
@@ -615,6 +615,7 @@ public class ActionController : MonoBehaviour
                     }
                 }
             }
+            www.Dispose();
         }
 
         content.GetComponent<LayoutElement>().flexibleHeight = 1;
@@ -661,8 +662,9 @@ public class ActionController : MonoBehaviour
 
         foreach (Image child in detailsImagesList)
         {
-            // Any texture on a gallery slot is destroyed before the slot is reset to noImage.
-            if (child.sprite.texture)
+            // Any texture on a gallery slot but the shared noImage one is destroyed before the slot
+            // is reset to noImage.
+            if (child.sprite.texture && child.sprite != noImage)
             {
                 //destroy all sprites in object
                 Destroy(child.sprite.texture);
@@ -672,11 +674,18 @@ public class ActionController : MonoBehaviour
             child.gameObject.GetComponent<Button>().onClick.RemoveAllListeners();
         }
 
-        UnityWebRequest www = new UnityWebRequest(urlApi + "get_video?token=" + ApiKey.GetApiKey() + "&id=" + id, "GET");
+        using UnityWebRequest www = new UnityWebRequest(urlApi + "get_video?token=" + ApiKey.GetApiKey() + "&id=" + id, "GET");
         www.downloadHandler = new DownloadHandlerBuffer();
         www.SetRequestHeader("Content-Type", "application/json");
         www.SetRequestHeader("Accept", "application/json");
         await www.SendWebRequest();
+
+        // A failed request leaves the details as they are and only takes the preloader away.
+        if (www.isNetworkError || www.responseCode != 200)
+        {
+            preloader.SetActive(false);
+            return;
+        }
 
         // The details endpoint returns an array; only its first element is used.
         VideoObject data = JsonUtility.FromJson<VideosObject>("{\"videos\":" + www.downloadHandler.text + "}").videos[0];
@@ -811,9 +820,10 @@ public class ActionController : MonoBehaviour
             await setImage(clearString(data.photos)[0], detailsTabContainer.transform.Find("Left/Image").GetComponent<Image>(), false);
 
             int count = 0;
-            foreach (string photoUrl in clearString(data.photos))
+            foreach (string photoUrl in clearString(data.photos).Take(detailsImagesList.Count))
             {
-                // Gallery slots are filled in photo order, one slot for each photo.
+                // Gallery slots are filled in photo order, one slot for each photo, as far as the
+                // slots go.
                 await setImage(photoUrl, detailsImagesList[count], true);
                 detailsImagesList[count].gameObject.SetActive(true);
                 count++;
@@ -854,7 +864,7 @@ public class ActionController : MonoBehaviour
     {
         if (Application.internetReachability != NetworkReachability.NotReachable)
         {
-            UnityWebRequest www = new UnityWebRequest(urlApi + "change_video_status?token=" + ApiKey.GetApiKey() + "&type=0&id=" + id, "GET");
+            using UnityWebRequest www = new UnityWebRequest(urlApi + "change_video_status?token=" + ApiKey.GetApiKey() + "&type=0&id=" + id, "GET");
             www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "application/json");
             www.SetRequestHeader("Accept", "application/json");
@@ -906,9 +916,11 @@ public class ActionController : MonoBehaviour
         imageUrl = imageUrl.Replace("%2C", ",");
         imageUrl = imageUrl.Replace("%20", " ");
 
-        UnityWebRequest www = UnityWebRequestTexture.GetTexture(urlFiles + url);
+        using UnityWebRequest www = UnityWebRequestTexture.GetTexture(urlFiles + url);
 
         await www.SendWebRequest();
+        // The placeholder is never shown, so it is destroyed once the download has ended.
+        Destroy(texture);
 
         // GIF files are never turned into sprites, so the container keeps its current sprite and
         // is only made fully opaque below.
@@ -918,10 +930,11 @@ public class ActionController : MonoBehaviour
             Rect rec = new Rect(0, 0, texture.width, texture.height);
 
             if (imageContainer)
-                if (imageContainer.sprite.texture)
+                if (imageContainer.sprite.texture && imageContainer.sprite != noImage)
                 {
-                    // The old texture is destroyed before the new sprite is assigned; otherwise it
-                    // would stay in memory with nothing referring to it.
+                    // The old texture, unless it is the shared noImage one, is destroyed before the
+                    // new sprite is assigned; otherwise it would stay in memory with nothing
+                    // referring to it.
                     Destroy(imageContainer.sprite.texture);
                 }
 
@@ -1004,7 +1017,7 @@ public class ActionController : MonoBehaviour
 
             // This fetches list type 3, whose IDs decide which cached files may stay. It also
             // replaces lastData.
-            UnityWebRequest www = new UnityWebRequest(urlApi + "video_list?token=" + ApiKey.GetApiKey() + "&type=3", "GET");
+            using UnityWebRequest www = new UnityWebRequest(urlApi + "video_list?token=" + ApiKey.GetApiKey() + "&type=3", "GET");
             www.downloadHandler = new DownloadHandlerBuffer();
             www.SetRequestHeader("Content-Type", "application/json");
             www.SetRequestHeader("Accept", "application/json");

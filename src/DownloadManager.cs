@@ -60,7 +60,7 @@ public class DownloadManager : MonoBehaviour
 
         // The hq flag is sent only when hq is non-empty, matching the file name suffix used for
         // the local copy.
-        UnityWebRequest www = UnityWebRequest.Get(ActionController.urlApi + "get_video_size?video=" + id + (hq == "" ? "" : "&hq=true"));
+        using UnityWebRequest www = UnityWebRequest.Get(ActionController.urlApi + "get_video_size?video=" + id + (hq == "" ? "" : "&hq=true"));
 
         www.SendWebRequest();
 
@@ -92,7 +92,7 @@ public class DownloadManager : MonoBehaviour
 
         string path = internalStorage.GetInternalPath() + "/" + fileName;
 
-        UnityWebRequest uwr = new UnityWebRequest(pathUrl);
+        using UnityWebRequest uwr = new UnityWebRequest(pathUrl);
         // DownloadHandlerFile writes straight to disk, so the full video is never held in memory.
         uwr.downloadHandler = new DownloadHandlerFile(path);
 

@@ -241,8 +241,10 @@ public class VideoControl : MonoBehaviour
                 break;
         }
         HQButton.GetComponent<Image>().sprite = hqQuality ? hqSprite : hq_off;
-        // Stopped before the URL swap. The file check then looks for the file of the newly chosen
-        // quality.
+        // Stopped before the URL swap, and counted as paused until ResumeVideo so Update does not
+        // save the stopped time over the position. The file check then looks for the file of the
+        // newly chosen quality.
+        videoOnPause = true;
         transform.Find("Sphere").GetComponent<VideoPlayer>().Stop();
         yield return StartCoroutine(downloadManager.CheckFile(videoID, hqQuality ? "_hq" : ""));
         string localPath = internalStorage.GetInternalPath() + "/" + videoID + (hqQuality ? "_hq" : "") + ".mp4";

@@ -129,6 +129,7 @@ public class Jobs
         Assert.Contains("Left/Image [image noImage", shown);
         h.Click("DetailsScreen/Next");
         shown = h.Until(Right + "Title \"City Lights\"");
+        Assert.Contains("Gallery/Photo5", shown);
         Assert.Contains(Right + "Play", shown);
         Assert.Contains(Right + "Remove", shown);
         h.Click("DetailsScreen/Next");
@@ -136,6 +137,12 @@ public class Jobs
         Assert.Contains(Right + "Biography \"Eva climbs with a camera.\"", shown);
         Assert.DoesNotContain("DetailsScreen/Next", shown);
         Assert.Contains("DetailsScreen/Prev", shown);
+        Assert.True(h.player.actionController.noImage.texture, "the shared noImage texture was destroyed");
+
+        ApiKey.SetApiKey("refused");
+        h.Click("DetailsScreen/Prev");
+        EngineHost.RunFor(1);
+        Assert.DoesNotContain("Preloader", Player.Show());
     }
 
     [Fact]
@@ -232,6 +239,14 @@ public class Jobs
         h.Click(Pause + "Delete");
         Assert.False(File.Exists(Path.Combine(h.Internal, "1_hq.mp4")));
         Assert.Contains("&video=1&hq=true ", Player.Show());
+
+        h.Click(Pause + "PlayStream");
+        h.Until(" playing]");
+        EngineHost.RunFor(1.2);
+        h.player.videoControl.ChangeQualityTask();
+        shown = h.Until(Pause + "PlayStream");
+        Assert.Contains("[image hq_off", shown);
+        Assert.Matches("Slider \\[slider [1-3]\\.\\d/4\\.0\\]", shown);
     }
 
     [Fact]
