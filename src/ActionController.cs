@@ -50,7 +50,7 @@ public class ActionController : MonoBehaviour
     public GameObject listTitleContainer;
     public Button NextVideoButton;
     public Button PrevVideoButton;
-    UnityAction buttonCallback;
+    UnityAction nextButtonCallback;
     UnityAction backButtonCallback;
     public List<Image> detailsImagesList = new List<Image>();
 
@@ -285,20 +285,20 @@ public class ActionController : MonoBehaviour
     {
         // The index wraps to the first video after the last one. If the ID is not in lastData,
         // FindIndex returns -1, which also opens index 0.
-        int currentId = System.Array.FindIndex(lastData.videos, t => t.id == _id);
+        int currentIndex = System.Array.FindIndex(lastData.videos, t => t.id == _id);
 		
-		if (currentId < lastData.videos.Length - 1)
-			OpenDetails(lastData.videos[currentId + 1].id);
+		if (currentIndex < lastData.videos.Length - 1)
+			OpenDetails(lastData.videos[currentIndex + 1].id);
 		else
 			OpenDetails(lastData.videos[0].id);
     }
 
     public void ClickPrevVideo(int _id)
     {
-        int currentId = System.Array.FindIndex(lastData.videos, t => t.id == _id);
+        int currentIndex = System.Array.FindIndex(lastData.videos, t => t.id == _id);
 		// The index wraps to the last video when moving back from the first one.
-		if (currentId != 0)
-			OpenDetails(lastData.videos[currentId - 1].id);
+		if (currentIndex != 0)
+			OpenDetails(lastData.videos[currentIndex - 1].id);
 		else
 			OpenDetails(lastData.videos[lastData.videos.Length - 1].id);
     }
@@ -393,12 +393,12 @@ public class ActionController : MonoBehaviour
             }
             else
             {
-                var r = OVRSimpleJSON.JSON.Parse(www.downloadHandler.text);
+                var response = OVRSimpleJSON.JSON.Parse(www.downloadHandler.text);
 
                 // ToString on a JSON string keeps its quotes, so they are stripped before the key
                 // is saved.
-                if (r[0]["api_key"])
-                    ApiKey.SetApiKey(r[0]["api_key"].ToString().Replace("\"", string.Empty));
+                if (response[0]["api_key"])
+                    ApiKey.SetApiKey(response[0]["api_key"].ToString().Replace("\"", string.Empty));
 
                 if (ApiKey.IssetApiKey())
                     InitMenu();
@@ -575,8 +575,8 @@ public class ActionController : MonoBehaviour
                         featuredVideoContainer.SetActive(false);
                         listTitleContainer.SetActive(true);
 
-                        var featuredTitleObject = Instantiate(listTitleObject, listTitleContainer.transform);
-                        featuredTitleObject.transform.Find("Title").GetComponent<Text>().text = selectedCollection.title;
+                        var listTitle = Instantiate(listTitleObject, listTitleContainer.transform);
+                        listTitle.transform.Find("Title").GetComponent<Text>().text = selectedCollection.title;
                     } else {
                         featuredVideoContainer.SetActive(false);
                         listTitleContainer.SetActive(false);
@@ -835,8 +835,8 @@ public class ActionController : MonoBehaviour
         }
 
         NextVideoButton.onClick.RemoveAllListeners();
-        buttonCallback = new UnityAction(() => ClickNextVideo(data.id));
-        NextVideoButton.onClick.AddListener(buttonCallback);
+        nextButtonCallback = new UnityAction(() => ClickNextVideo(data.id));
+        NextVideoButton.onClick.AddListener(nextButtonCallback);
 
         PrevVideoButton.onClick.RemoveAllListeners();
         backButtonCallback = new UnityAction(() => ClickPrevVideo(data.id));

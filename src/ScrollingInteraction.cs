@@ -16,13 +16,13 @@ public class ScrollingInteraction : MonoBehaviour
     /// Holding either index trigger starts a drag, but only when the pointer's y is within -1 to 1.
     /// </summary>
     public void Update() {
-        bool _handFlingForward = OVRInput.Get(OVRInput.Axis1D.PrimaryIndexTrigger) > 0 || OVRInput.Get(OVRInput.Axis1D.SecondaryIndexTrigger) > 0;
+        bool isTriggerHeld = OVRInput.Get(OVRInput.Axis1D.PrimaryIndexTrigger) > 0 || OVRInput.Get(OVRInput.Axis1D.SecondaryIndexTrigger) > 0;
 
         // Requires a child at "ViewPort/Content"; Find returns null if it is missing and the next
         // call then throws.
         float height = transform.Find("ViewPort/Content").GetComponent<RectTransform>().rect.height;
 
-        if(_handFlingForward && !_isPointerDown){
+        if(isTriggerHeld && !_isPointerDown){
 
             if(PointerDot.transform.position.y <= 1 && PointerDot.transform.position.y >= -1){
                 _startPosition = PointerDot.transform.position;
@@ -32,7 +32,7 @@ public class ScrollingInteraction : MonoBehaviour
             }
         }
 
-        if(!_handFlingForward && _isPointerDown){
+        if(!isTriggerHeld && _isPointerDown){
             _isPointerDown = false;
             isScrolling = false;
         }

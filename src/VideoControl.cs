@@ -159,10 +159,10 @@ public class VideoControl : MonoBehaviour
         // so hours are not shown.
         double time = (transform.Find("Sphere").GetComponent<VideoPlayer>().frameCount) /
                       transform.Find("Sphere").GetComponent<VideoPlayer>().frameRate;
-        System.TimeSpan VideoUrlLength = System.TimeSpan.FromSeconds(time);
+        System.TimeSpan videoLength = System.TimeSpan.FromSeconds(time);
 
-        string minutesAndSeconds = VideoUrlLength.Minutes.ToString("00") + ":" +
-                                   VideoUrlLength.Seconds.ToString("00");
+        string minutesAndSeconds = videoLength.Minutes.ToString("00") + ":" +
+                                   videoLength.Seconds.ToString("00");
         TimeEnd.text = minutesAndSeconds;
         slider.maxValue = (float)transform.Find("Sphere").GetComponent<VideoPlayer>().length;
         // Restores the saved position, or 0 for a new video.
@@ -189,9 +189,9 @@ public class VideoControl : MonoBehaviour
             slider.maxValue = (float)transform.Find("Sphere").GetComponent<VideoPlayer>().length;
             slider.value = (float)transform.Find("Sphere").GetComponent<VideoPlayer>().time;
             currentSliderValue = slider.value;
-            System.TimeSpan VideoTime =
+            System.TimeSpan videoTime =
                 System.TimeSpan.FromSeconds((float)transform.Find("Sphere").GetComponent<VideoPlayer>().time);
-            string minutesAndSeconds = VideoTime.Minutes.ToString("00") + ":" + VideoTime.Seconds.ToString("00");
+            string minutesAndSeconds = videoTime.Minutes.ToString("00") + ":" + videoTime.Seconds.ToString("00");
             TimeStart.text = minutesAndSeconds;
         }
 
