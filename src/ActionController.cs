@@ -209,7 +209,6 @@ public class ActionController : MonoBehaviour
 				var colectionList = JsonUtility.FromJson<CollectionsObject>("{\"collections\":" + www.downloadHandler.text + "}");
 
 				GameObject tabContainer = null;
-				int countContainer = 0;
 				int countTab = 0;
 
 				foreach (CollectionObject collection in colectionList.collections)
@@ -906,9 +905,6 @@ public class ActionController : MonoBehaviour
 
     private async Task setImage(string url, Image imageContainer, bool details = false)
     {
-        // This texture is only a placeholder sized like the current sprite; it is replaced when
-        // the download succeeds.
-        var texture = new Texture2D((int)imageContainer.sprite.rect.width, (int)imageContainer.sprite.rect.height);
         var imageUrl = urlFiles + url;
 
         // These replacements only affect imageUrl, which is used for the ".gif" test; the request
@@ -919,14 +915,12 @@ public class ActionController : MonoBehaviour
         using UnityWebRequest www = UnityWebRequestTexture.GetTexture(urlFiles + url);
 
         await www.SendWebRequest();
-        // The placeholder is never shown, so it is destroyed once the download has ended.
-        Destroy(texture);
 
         // GIF files are never turned into sprites, so the container keeps its current sprite and
         // is only made fully opaque below.
         if (!www.isNetworkError && !imageUrl.Contains(".gif"))
         {
-            texture = ((DownloadHandlerTexture)www.downloadHandler).texture;
+            var texture = ((DownloadHandlerTexture)www.downloadHandler).texture;
             Rect rec = new Rect(0, 0, texture.width, texture.height);
 
             if (imageContainer)

@@ -129,10 +129,8 @@ public class DownloadManager : MonoBehaviour
         }
 
         Debug.Log("DownloadFile #03");
-        string fullPath = internalStorage.GetInternalPath() + "/" + fileName;
-
         // video file creation is complete set the sphere to use file
-        sphere.url = fullPath;
+        sphere.url = path;
 
         pauseMenu.SetActive(true);
         downloadMenu.SetActive(false);
