@@ -939,7 +939,7 @@ public class ActionController : MonoBehaviour
 
         // The image is set to opaque white, whether or not the download worked.
         if (imageContainer)
-        imageContainer.color = new Color(1f, 1f, 1f, 1f);
+        imageContainer.color = Color.white;
 
         // A thumbnail in the details gallery, when clicked, shows its sprite in the large
         // "Left/Image" slot.

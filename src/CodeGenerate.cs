@@ -12,7 +12,7 @@ public class CodeGenerate : MonoBehaviour
 
         // Generate random characters
         char[] randomChars = new char[4];
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < randomChars.Length; i++)
         {
             // The upper bound of Random.Range on ints is exclusive, so every index stays within 0
             // to 9.
@@ -21,7 +21,7 @@ public class CodeGenerate : MonoBehaviour
 
         // Create result string
         string result = "";
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < randomChars.Length; i++)
         {
             result += randomChars[i];
         }

@@ -100,7 +100,7 @@ public class VideoControl : MonoBehaviour
         {
             HQButton.GetComponent<Button>().enabled = true;
             HQButton.GetComponent<Image>().sprite = hqQuality ? hqSprite : hq_off;
-            HQButton.GetComponent<Image>().color = new Color(1, 1, 1, 1);
+            HQButton.GetComponent<Image>().color = Color.white;
         }
         // The buttons and URL below depend on the videoStatus that CheckFile leaves, so this must
         // finish first.
